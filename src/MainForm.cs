@@ -233,7 +233,7 @@ namespace WinInstallDate
 		{
 			try {
 				// Perform demand on file permissions to see if the application is fully trusted
-				FileIOPermission perms = new FileIOPermission(FileIOPermissionAccess.Read | FileIOPermissionAccess.Write | FileIOPermissionAccess.Append | FileIOPermissionAccess.PathDiscovery, @"c:\\");
+				FileIOPermission perms = new FileIOPermission(FileIOPermissionAccess.Read | FileIOPermissionAccess.Write | FileIOPermissionAccess.Append | FileIOPermissionAccess.PathDiscovery, System.IO.Path.GetPathRoot(System.IO.Path.GetTempPath()));
 				perms.Demand();
 				return (true);
 			}
