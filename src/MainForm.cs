@@ -83,6 +83,8 @@ namespace WinInstallDate
 						operatingSystem = winVersion.GetValue("ProductName").ToString();
 						// Get install data/time in Hex format as array of bytes from registry, Win 9x
 						byte[] getVal = (byte[])winVersion.GetValue("FirstInstallDateTime");
+						// Close registry key
+						winVersion.Close();
 						// Starts as null; the first += treats it as empty, so 4 bytes give an
 						// 8-character hex string.
 						string getResult = null;
@@ -141,11 +143,13 @@ namespace WinInstallDate
 						operatingSystem = winVersion.GetValue("ProductName").ToString();
 						// Get install time in WinNT
 						milliSeconds = UInt32.Parse(winVersion.GetValue("InstallDate").ToString());
-						// InstallDate is treated as seconds since 1 Jan 1970. The result has no
-						// time zone applied.
-						dateTime = new DateTime(1970, 1, 1, 0, 0, 0);
-						// Add UTC/GMT time
-						dateTime = dateTime.AddSeconds(milliSeconds);
+						// Close registry key
+						winVersion.Close();
+						// InstallDate counts seconds since 1 Jan 1970 UTC. The result is shown in
+						// local time.
+						dateTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+						// Add UTC/GMT time, then convert it to local time
+						dateTime = dateTime.AddSeconds(milliSeconds).ToLocalTime();
 						break;
 				}
 

@@ -12,7 +12,7 @@ namespace WinInstallDate
 	public class MainFormTests
 	{
 		private const string NtKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion";
-		private static readonly DateTime installed = new DateTime(2004, 11, 9, 11, 33, 20); // InstallDate 1100000000
+		private static readonly DateTime installed = new DateTime(2004, 11, 9, 11, 33, 20); // UTC, InstallDate 1100000000
 		private string registry;
 
 		[TestFixtureSetUp]
@@ -96,10 +96,20 @@ namespace WinInstallDate
 		[Test]
 		public void WindowsNtShowsInstallDateDaysAndProductName()
 		{
-			MainForm form = OpenNt("Microsoft Windows XP", installed);
-			Assert.AreEqual(installed.ToString(), Text(form, "dateBox"));
-			Assert.AreEqual((DateTime.Now - installed).Days + " days", Text(form, "numDaysBox"));
-			Assert.AreEqual("Microsoft Windows XP", Text(form, "operatingBox"));
+			// Tokyo is 9 hours ahead of UTC, with no daylight saving.
+			string zone = Environment.GetEnvironmentVariable("TZ");
+			Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+			TimeZoneInfo.ClearCachedData();
+			try {
+				MainForm form = OpenNt("Microsoft Windows XP", installed);
+				Assert.AreEqual(new DateTime(2004, 11, 9, 20, 33, 20).ToString(), Text(form, "dateBox"));
+				Assert.AreEqual((DateTime.UtcNow - installed).Days + " days", Text(form, "numDaysBox"));
+				Assert.AreEqual("Microsoft Windows XP", Text(form, "operatingBox"));
+			}
+			finally {
+				Environment.SetEnvironmentVariable("TZ", zone);
+				TimeZoneInfo.ClearCachedData();
+			}
 		}
 
 		[Test]
@@ -113,16 +123,16 @@ namespace WinInstallDate
 		[Test]
 		public void VistaInAnyCaseAddsPst()
 		{
-			Assert.AreEqual(installed + " PST", Text(OpenNt("Windows VISTA (TM) Business", installed), "dateBox"));
-			Assert.AreEqual(installed + " PST", Text(OpenNt("Windows Vista (TM) Ultimate", installed), "dateBox"));
+			Assert.AreEqual(installed.ToLocalTime() + " PST", Text(OpenNt("Windows VISTA (TM) Business", installed), "dateBox"));
+			Assert.AreEqual(installed.ToLocalTime() + " PST", Text(OpenNt("Windows Vista (TM) Ultimate", installed), "dateBox"));
 		}
 
 		[Test]
 		public void OnlyExactlyOneDayIsSingular()
 		{
-			Assert.AreEqual("0 days", Text(OpenNt("Windows XP", DateTime.Now.AddHours(-12)), "numDaysBox"));
-			Assert.AreEqual("1 day", Text(OpenNt("Windows XP", DateTime.Now.AddHours(-36)), "numDaysBox"));
-			Assert.AreEqual("2 days", Text(OpenNt("Windows XP", DateTime.Now.AddHours(-60)), "numDaysBox"));
+			Assert.AreEqual("0 days", Text(OpenNt("Windows XP", DateTime.UtcNow.AddHours(-12)), "numDaysBox"));
+			Assert.AreEqual("1 day", Text(OpenNt("Windows XP", DateTime.UtcNow.AddHours(-36)), "numDaysBox"));
+			Assert.AreEqual("2 days", Text(OpenNt("Windows XP", DateTime.UtcNow.AddHours(-60)), "numDaysBox"));
 		}
 
 		// Clicks the note and returns the text of the box it opens, which it closes.
