@@ -62,7 +62,7 @@ namespace WinInstallDate
 			OperatingSystem os = Environment.OSVersion;
 			RegistryKey winVersion = Registry.LocalMachine;
 			long daysInst = 0;
-			uint milliSeconds = 0;
+			uint installSeconds = 0;
 			// Create a default DateTime object
 			DateTime dateTime = DateTime.Now;
 
@@ -92,47 +92,46 @@ namespace WinInstallDate
 							getResult += convVal.ToString("X2");
 						}
 						// Seperate timestamps into date and time components
-						string timeHex = getResult.Substring(4, 4);
-						// Bytes 0-1 go into dateHex and bytes 2-3 into timeHex. Despite the names,
-						// dateHex carries the hour, minute and second and timeHex carries the
-						// year, month and day. A value shorter than 4 bytes makes Substring throw,
-						// which the catch below handles.
-						string dateHex = getResult.Substring(0, 4);
+						string dateHex = getResult.Substring(4, 4);
+						// Bytes 0-1 go into timeHex (hour, minute and second) and bytes 2-3 into
+						// dateHex (year, month and day). A value shorter than 4 bytes makes
+						// Substring throw, which the catch below handles.
+						string timeHex = getResult.Substring(0, 4);
 						// Rearrange pairs of bytes into proper order using two substrings
-						timeHex = timeHex.Substring(2, 2) + timeHex.Substring(0, 2);
+						dateHex = dateHex.Substring(2, 2) + dateHex.Substring(0, 2);
 						// Each word is stored low byte first, so the pairs are swapped. For
 						// example, "3412" becomes "1234".
-						dateHex = dateHex.Substring(2, 2) + dateHex.Substring(0, 2);
+						timeHex = timeHex.Substring(2, 2) + timeHex.Substring(0, 2);
 						// Convert the hex strings to binary
-						timeHex = Hex2BinConverter(timeHex);
+						dateHex = Hex2BinConverter(dateHex);
 						// Each 4 hex digits give 16 bits, so the bit offsets below index a
 						// 16-character string.
-						dateHex = Hex2BinConverter(dateHex);
+						timeHex = Hex2BinConverter(timeHex);
 						// Calculate date
-						// (Upper bit of 5 = leap year seconds,  0000000000011111 = DATEADD(SECOND,(B*2),...))
-						string leapSeconds = dateHex.Substring(11, 5);
+						// (0000000000011111 = DATEADD(SECOND,(B*2),...))
+						string seconds = timeHex.Substring(11, 5);
 						// Seconds are stored halved, so only even seconds occur. Field 29 gives
 						// 58.
-						int convleapSeconds = (Convert.ToInt32(leapSeconds, 2) * 2);
+						int convSeconds = (Convert.ToInt32(seconds, 2) * 2);
 						// (00000111111110000 = DATEADD(MINUTE,B,...))
-						string minutes = dateHex.Substring(5, 6);
+						string minutes = timeHex.Substring(5, 6);
 						int convMinutes = Convert.ToInt32(minutes, 2);
 						// (1111100000000000 = DATEADD(HOUR,B,...))
-						string hours = dateHex.Substring(0, 5);
+						string hours = timeHex.Substring(0, 5);
 						int convHours = Convert.ToInt32(hours, 2);
 						// (0000000000011111 = DATEADD(DAY,(B-1),...))
-						string days = timeHex.Substring(11, 5);
+						string days = dateHex.Substring(11, 5);
 						int convDays = Convert.ToInt32(days, 2);
 						// (0000111100000000 = DATEADD(MONTH,(B-1),...))
-						string month = timeHex.Substring(7, 4);
+						string month = dateHex.Substring(7, 4);
 						int convMonths = Convert.ToInt32(month, 2);
 						// Upper 7 bits = year (1980-2107 range), (1111111000000000 = DATEADD(YEAR,B,...))
-						string years = timeHex.Substring(0, 7);
+						string years = dateHex.Substring(0, 7);
 						// A 7-bit field counted from 1980, giving the range 1980-2107. Field 27
 						// gives 2007.
 						int convYears = Convert.ToInt32(years, 2) + 1980;
 						// Create the date & time string
-						dateTime = new DateTime(convYears, convMonths, convDays, convHours, convMinutes, convleapSeconds);
+						dateTime = new DateTime(convYears, convMonths, convDays, convHours, convMinutes, convSeconds);
 						break;
 
 					// If WinNT use subsequent code.
@@ -142,14 +141,14 @@ namespace WinInstallDate
 						// Get the OS name
 						operatingSystem = winVersion.GetValue("ProductName").ToString();
 						// Get install time in WinNT
-						milliSeconds = UInt32.Parse(winVersion.GetValue("InstallDate").ToString());
+						installSeconds = UInt32.Parse(winVersion.GetValue("InstallDate").ToString());
 						// Close registry key
 						winVersion.Close();
 						// InstallDate counts seconds since 1 Jan 1970 UTC. The result is shown in
 						// local time.
 						dateTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 						// Add UTC/GMT time, then convert it to local time
-						dateTime = dateTime.AddSeconds(milliSeconds).ToLocalTime();
+						dateTime = dateTime.AddSeconds(installSeconds).ToLocalTime();
 						break;
 				}
 
