@@ -70,10 +70,9 @@ namespace WinInstallDate
 			try
 			{
 				// What OS are we on ?
-				PlatformID platform = os.Platform;
 				// On any other platform nothing is read: the date stays at the current time, the
 				// day count stays 0 and the OS name stays empty.
-				switch (platform)
+				switch (os.Platform)
 				{
 					// If Win 9x continue on below.
 					case PlatformID.Win32Windows:
@@ -153,11 +152,8 @@ namespace WinInstallDate
 				}
 
 				// Calculate days installed for
-				long x = dateTime.Ticks;
-				long y = DateTime.Now.Ticks;
-				// There are 864,000,000,000 ticks per day (10,000,000 per second times 86,400).
 				// Integer division drops the part-day, so 1.9 days shows as 1.
-				daysInst = (y - x) / 864000000000;
+				daysInst = (DateTime.Now.Ticks - dateTime.Ticks) / TimeSpan.TicksPerDay;
 
 				// Display information to the user
 				if (operatingSystem.ToLower().IndexOf("vista") >= 0) {
