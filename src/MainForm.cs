@@ -55,6 +55,8 @@ namespace WinInstallDate
 			}
 		}
 
+		#endregion
+
 		// Function to retrieve the install date and time from the registry
 		private void getInfo()
 		{
@@ -438,4 +440,3 @@ namespace WinInstallDate
 		}
 	}
 }
-	#endregion
